@@ -126,10 +126,6 @@ namespace Platform.Modules.Implementation
 
         protected virtual void BuildLogging(ILoggingBuilder builder)
         {
-            // The callback is invoked twice, before and after the built-in providers, so it must
-            // tolerate being run twice.
-            BuildLoggingCallback?.Invoke(builder);
-
             // Relies on Configuration being built already; Initialize builds it before the
             // services.
             IConfigurationSection configuration = Configuration.GetSection("Logging");
@@ -141,6 +137,7 @@ namespace Platform.Modules.Implementation
             builder.AddPlatformInteractiveLogger(configuration);
             builder.AddDebug();
 
+            // Providers added by the callback come after the built-in ones.
             BuildLoggingCallback?.Invoke(builder);
         }
 
