@@ -156,9 +156,9 @@ namespace Platform.Modules.Implementation
             Console.WriteLine();
 
             var psi = new ProcessStartInfo(name);
-            // The remaining arguments are joined without quoting, so an argument containing spaces
-            // is split in the new process.
-            psi.Arguments = string.Join(" ", args.Where(a => a != ModuleRunner.ElevateFlag));
+            // The remaining arguments are quoted, so an argument containing spaces stays whole in
+            // the new process.
+            psi.Arguments = string.Join(" ", args.Where(a => a != ModuleRunner.ElevateFlag).Select(EscapeCommandLineArgument));
             psi.UseShellExecute = true;
             // "runas" with shell execute asks Windows for elevation. The elevated process runs
             // separately and is not waited for.
