@@ -56,7 +56,7 @@ namespace Platform.Modules.Implementation
         public bool IsStarted => CancellationTokenSource != null;
         public Task StartAsync()
         {
-            return _TaskFactory.StartNew(Start);
+            return _TaskFactory.StartNew(Start).Unwrap();
         }
 
         /// <summary>
@@ -96,7 +96,7 @@ namespace Platform.Modules.Implementation
 
         public Task StopAsync()
         {
-            return _TaskFactory.StartNew(Stop);
+            return _TaskFactory.StartNew(Stop).Unwrap();
         }
 
         /// <summary>
@@ -136,7 +136,7 @@ namespace Platform.Modules.Implementation
 
         public Task RestartAsync()
         {
-            return _TaskFactory.StartNew(Restart);
+            return _TaskFactory.StartNew(Restart).Unwrap();
         }
 
         /// <summary>
@@ -149,17 +149,9 @@ namespace Platform.Modules.Implementation
 
             Logger?.LogInformation(new EventId(1, "Restart"), "{0} Task Restarting ...", ServiceName);
 
-            try
-            {
-                await OnRestop();
-            }
-            catch (Exception e)
-            {
-                Logger?.LogError(new EventId(2, "Restart"), e, "{0} Task Restart, Stop Failed", ServiceName);
-            }
+            await Restop(2, "{0} Task Restart, Stop Failed");
 
-            // When disabled, the task stays stopped after the restop, but the old cancellation
-            // source is left in place.
+            // When disabled, the task stays stopped after the restop.
             if (!IsEnabled) return;
 
             CancellationTokenSource = new CancellationTokenSource();
@@ -172,18 +164,31 @@ namespace Platform.Modules.Implementation
             catch (Exception ex)
             {
                 Logger?.LogError(new EventId(4, "Restart"), ex, "{0} Task Restart, Start Failed", ServiceName);
-                try
-                {
-                    await OnRestop();
-                }
-                catch (Exception ex2)
-                {
-                    Logger?.LogError(new EventId(5, "Restart"), ex2, "{0} Task Restart, Cleanup Failed", ServiceName);
-                }
                 // A failed restart start is undone by another restop and then rethrown to the
                 // caller of RestartAsync.
+                await Restop(5, "{0} Task Restart, Cleanup Failed");
                 throw;
             }
+        }
+
+        /// <summary>
+        /// Cancels first so the worker leaves and OnRestop's join returns, then disposes and clears
+        /// the source, so the task is stopped. A restop failure is only logged.
+        /// </summary>
+        private async Task Restop(int eventId, string failedMessage)
+        {
+            try
+            {
+                CancellationTokenSource.Cancel();
+                await OnRestop();
+            }
+            catch (Exception e)
+            {
+                Logger?.LogError(new EventId(eventId, "Restart"), e, failedMessage, ServiceName);
+            }
+
+            CancellationTokenSource.Dispose();
+            CancellationTokenSource = null;
         }
 
         /// <summary>
