@@ -149,7 +149,19 @@ namespace Platform.Modules.Implementation
 
             Logger?.LogInformation(new EventId(1, "Restart"), "{0} Task Restarting ...", ServiceName);
 
-            await Restop(2, "{0} Task Restart, Stop Failed");
+            try
+            {
+                // Cancelled first, so the worker leaves and the restop's join returns.
+                CancellationTokenSource.Cancel();
+                await OnRestop();
+            }
+            catch (Exception e)
+            {
+                Logger?.LogError(new EventId(2, "Restart"), e, "{0} Task Restart, Stop Failed", ServiceName);
+            }
+
+            CancellationTokenSource.Dispose();
+            CancellationTokenSource = null;
 
             // When disabled, the task stays stopped after the restop.
             if (!IsEnabled) return;
@@ -164,31 +176,21 @@ namespace Platform.Modules.Implementation
             catch (Exception ex)
             {
                 Logger?.LogError(new EventId(4, "Restart"), ex, "{0} Task Restart, Start Failed", ServiceName);
+                try
+                {
+                    CancellationTokenSource.Cancel();
+                    await OnRestop();
+                }
+                catch (Exception ex2)
+                {
+                    Logger?.LogError(new EventId(5, "Restart"), ex2, "{0} Task Restart, Cleanup Failed", ServiceName);
+                }
+                CancellationTokenSource.Dispose();
+                CancellationTokenSource = null;
                 // A failed restart start is undone by another restop and then rethrown to the
                 // caller of RestartAsync.
-                await Restop(5, "{0} Task Restart, Cleanup Failed");
                 throw;
             }
-        }
-
-        /// <summary>
-        /// Cancels first so the worker leaves and OnRestop's join returns, then disposes and clears
-        /// the source, so the task is stopped. A restop failure is only logged.
-        /// </summary>
-        private async Task Restop(int eventId, string failedMessage)
-        {
-            try
-            {
-                CancellationTokenSource.Cancel();
-                await OnRestop();
-            }
-            catch (Exception e)
-            {
-                Logger?.LogError(new EventId(eventId, "Restart"), e, failedMessage, ServiceName);
-            }
-
-            CancellationTokenSource.Dispose();
-            CancellationTokenSource = null;
         }
 
         /// <summary>
