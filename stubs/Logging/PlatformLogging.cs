@@ -16,10 +16,12 @@ namespace Platform.Logging
     {
         private static readonly HttpClient Http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
 
+        private static readonly LogWriter ToConsole = (time, level, category, message, exception) =>
+            Console.WriteLine(Format(time, level, category, message, exception));
+
         public static ILoggingBuilder AddPlatformConsoleLogger(this ILoggingBuilder builder, IConfiguration logging)
         {
-            return Add(builder, logging, "Console", () => (time, level, category, message, exception) =>
-                Console.WriteLine(Format(time, level, category, message, exception)));
+            return Add(builder, logging, "Console", () => ToConsole);
         }
 
         /// <summary>
@@ -27,8 +29,7 @@ namespace Platform.Logging
         /// </summary>
         public static ILoggingBuilder AddPlatformInteractiveLogger(this ILoggingBuilder builder, IConfiguration logging)
         {
-            return Add(builder, logging, "Interactive", () => (time, level, category, message, exception) =>
-                Console.WriteLine(Format(time, level, category, message, exception)));
+            return Add(builder, logging, "Interactive", () => ToConsole);
         }
 
         public static ILoggingBuilder AddPlatformFileLogger(this ILoggingBuilder builder, IConfiguration logging)
