@@ -116,7 +116,7 @@ namespace Platform.Modules
 
 		public void Restart(Action callback = null)
 		{
-			lock (this)
+			lock (Mutex)
 				try
 				{
 					if (!IsStarted)

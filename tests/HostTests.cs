@@ -185,6 +185,7 @@ namespace Platform.Modules.Tests
             host.Initialize();
 
             Assert.Throws<ModuleExitException>(() => host.Start());
+            host.Stop();
             Assert.DoesNotContain(recorder.Entries, e => e.Level == LogLevel.Error);
 
             module.StartFailure = new InvalidOperationException("broken");

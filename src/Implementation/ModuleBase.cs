@@ -33,8 +33,7 @@ namespace Platform.Modules.Implementation
         #region CONSTRUCTORS
 
         /// <summary>
-        /// GetExecutingAssembly is the assembly that contains ModuleBase, not the derived module's
-        /// assembly. Folder therefore points at this library's folder.
+        /// Folder is the folder of the derived module's own assembly.
         /// </summary>
         public ModuleBase()
         {
@@ -42,7 +41,7 @@ namespace Platform.Modules.Implementation
             // ServiceHost debug hint:
             // Have to ensure Debug.CurrentDirectory is set to equal Debug.ExecutionTargetLib
             //
-            this.Folder = Assembly.GetExecutingAssembly().GetFolder();
+            this.Folder = GetType().Assembly.GetFolder();
         }
 
         #endregion

@@ -17,7 +17,7 @@ namespace Platform.Modules.Implementation
 
         protected readonly List<IModule> _Modules = new List<IModule>();
         private IConfigurationProvider _InteractiveConfiguration;
-        private List<IModuleTask> _Tasks;
+        private List<IModuleTask> _Tasks = new List<IModuleTask>();
 
         #endregion
 
@@ -294,7 +294,7 @@ namespace Platform.Modules.Implementation
                 // Stop all tasks
                 foreach(IModuleTask task in _Tasks)
                 {
-                    task.StopAsync();
+                    task.StopAsync().GetAwaiter().GetResult();
                 }
                 
 
