@@ -160,8 +160,7 @@ namespace Platform.Modules.Implementation
 
             //
             // Environment changes don't trigger a configuration reload, so it cannot be used.
-            string environment = System.Environment.GetEnvironmentVariable("ASPNETCORE_ENVIRONMENT");
-            this.EnvironmentName = environment;
+            this.EnvironmentName = System.Environment.GetEnvironmentVariable("ASPNETCORE_ENVIRONMENT");
         }
 
         #endregion

@@ -60,13 +60,12 @@ namespace Platform.Modules.Implementation
             var token = CancellationTokenSource.Token;
             // Setting the event on cancel wakes an infinite wait so the loop can exit through
             // ThrowIfCancellationRequested.
-            var _ = token.Register(() => { _LoadEvent.Set(); });
+            token.Register(() => { _LoadEvent.Set(); });
             
             while (!token.IsCancellationRequested)
             {
                 Action action = null;
-                var _timeout = GetIdleAction(ref action);
-                var timeout = _timeout ?? Timeout.InfiniteTimeSpan;
+                var timeout = GetIdleAction(ref action) ?? Timeout.InfiniteTimeSpan;
 
                 var handled = _LoadEvent.WaitOne(timeout);
                 token.ThrowIfCancellationRequested();
